@@ -23,7 +23,7 @@ async function download(url, file, sha256) {
   const body = await get(url);
   fs.mkdirSync(path.dirname(file), { recursive: true });
   fs.writeFileSync(file, body);
-  if (crypto.createHash('sha256').update(fs.readFileSync(file)).digest('hex') !== sha256) {
+  if (crypto.createHash('sha256').update(body).digest('hex') !== sha256) {
     fs.unlinkSync(file);
     throw new Error('文件校验失败：' + url);
   }
