@@ -39,7 +39,7 @@ function helper(folder, args, url) {
 
 const app = (folder) => fs.readFileSync(path.join(folder, 'client', 'resources', 'app.asar'));
 
-test('job 1: a dropped client is upgraded, and this run\'s result is the one read', async (t) => {
+test('a dropped client is upgraded, and this run\'s result is the one read', async (t) => {
   const folder = home(t);
   const stage = path.join(folder, 'config', 'GalvoVio', 'online-updates', 'release', 'legacy-upgrade');
   fs.mkdirSync(stage, { recursive: true });
@@ -51,7 +51,7 @@ test('job 1: a dropped client is upgraded, and this run\'s result is the one rea
   assert.deepStrictEqual(fs.readdirSync(path.join(folder, 'tmp')), []);
 });
 
-test('job 2: with no argument, the client recorded in the second root is upgraded into that root', async (t) => {
+test('with no argument, the client recorded in the second root is upgraded into that root', async (t) => {
   const folder = home(t);
   const root = path.join(folder, 'config', 'galvovio-desktop', 'online-updates', 'release');
   fs.mkdirSync(root, { recursive: true });
@@ -62,7 +62,7 @@ test('job 2: with no argument, the client recorded in the second root is upgrade
   assert.ok(fs.existsSync(path.join(root, 'legacy-upgrade', 'result.json')));
 });
 
-test('job 4: two arguments, a path through a link and an unlisted client are refused', (t) => {
+test('two arguments, a path through a link and an unlisted client are refused', (t) => {
   const folder = home(t);
   const client = path.join(folder, 'client', 'GalvoVio.exe');
   fs.symlinkSync(path.join(folder, 'client'), path.join(folder, 'link'));
@@ -79,7 +79,7 @@ test('job 4: two arguments, a path through a link and an unlisted client are ref
   assert.deepStrictEqual([run.status, run.stderr], [1, '请选择 0.7.6 至 0.7.15 的正式客户端，程序文件需与发行清单一致。\n']);
 });
 
-test('job 5: a failed update ends with the scripts\' own message', async (t) => {
+test('a failed update ends with the scripts\' own message', async (t) => {
   const folder = home(t);
   const client = path.join(folder, 'client', 'GalvoVio.exe');
   const old = app(folder);
