@@ -1,4 +1,4 @@
-// The one HTTP(S) client of the updater: get() gives a body, download() also checks the file's SHA-256.
+// The one HTTP(S) client of the updater: get() gives a body, download() also checks the body's SHA-256 before writing it.
 'use strict';
 const crypto = require('crypto');
 const fs = require('fs');
@@ -21,12 +21,9 @@ function get(url) {
 
 async function download(url, file, sha256) {
   const body = await get(url);
+  if (crypto.createHash('sha256').update(body).digest('hex') !== sha256) throw new Error('文件校验失败：' + url);
   fs.mkdirSync(path.dirname(file), { recursive: true });
   fs.writeFileSync(file, body);
-  if (crypto.createHash('sha256').update(body).digest('hex') !== sha256) {
-    fs.unlinkSync(file);
-    throw new Error('文件校验失败：' + url);
-  }
 }
 
 module.exports = { get, download };
