@@ -87,8 +87,9 @@ test('a failed update ends with the scripts\' own message', async (t) => {
   fs.writeFileSync(otherKey, crypto.generateKeyPairSync('ed25519').privateKey.export({ type: 'pkcs8', format: 'pem' }));
   // A release whose new client exits at once; each case writes its own latest.json.
   const broken = path.join(folder, 'broken');
+  const exitAtOnce = 'process.exit(3);\n';
   fs.mkdirSync(path.join(broken, '0.8.0', 'resources'), { recursive: true });
-  fs.writeFileSync(path.join(broken, '0.8.0', 'resources', 'app.asar'), 'process.exit(3);\n');
+  fs.writeFileSync(path.join(broken, '0.8.0', 'resources', 'app.asar'), exitAtOnce);
   const manifest = (hash) => fs.writeFileSync(path.join(broken, 'latest.json'), JSON.stringify({ version: '0.8.0', deltas: hash ? { b52f0d4: { 'resources/app.asar': hash } } : {} }));
   const url = await feed(t, broken);
   const cases = [
@@ -103,7 +104,7 @@ test('a failed update ends with the scripts\' own message', async (t) => {
     assert.deepStrictEqual([run.status, run.stderr.trim().split('\n').pop()], [1, message]);
     assert.deepStrictEqual(app(folder), old);
   }
-  manifest(crypto.createHash('sha256').update('process.exit(3);\n').digest('hex'));
+  manifest(crypto.createHash('sha256').update(exitAtOnce).digest('hex'));
   const run = helper(folder, [client], url);
   assert.deepStrictEqual([run.status, run.stderr], [1, '升级未完成：新版客户端启动后即退出（3）。\n']);
 });
